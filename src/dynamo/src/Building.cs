@@ -140,7 +140,7 @@ namespace DalleNex
                                 throw new System.Exception("Failed to retrieve building element vertex");
                             }
 
-                            var points = new List<Point>( (int) building_element.num_verts );
+                            var points = new List<Point>( building_element.num_verts );
                             points.Add( Point.ByCoordinates( v0.x, v0.y, z ) );
                             points.Add( Point.ByCoordinates( v1.x, v1.y, z ) );
 
@@ -150,7 +150,7 @@ namespace DalleNex
                     }
                     else {
                         float z = (building_element.levels.start + j) * floorHeight;
-                        var points = new List<Point>( (int) building_element.num_verts );
+                        var points = new List<Point>( building_element.num_verts );
 
                         for (ushort i = 0; i != building_element.num_verts; ++i) {
 
@@ -180,11 +180,11 @@ namespace DalleNex
 
         public static string ElementTypeName(uint elementType)
         {
-            if ( !bldg_element_is_valid((uint) elementType) || !bldg_element_is_exposed( (uint) elementType )) {
+            if ( !bldg_element_is_valid(elementType) || !bldg_element_is_exposed( elementType )) {
                return "unknown";
             }
 
-            return Marshal.PtrToStringAnsi( bldg_element_label( (uint) elementType ) );
+            return Marshal.PtrToStringAnsi( bldg_element_label( elementType ) );
         }
 
         [DllImport("DallenexBldgLoader.dll", CharSet=CharSet.Ansi)]
