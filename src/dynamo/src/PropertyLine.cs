@@ -15,12 +15,12 @@ namespace DalleNex
                 vertices[i].y = (float) polygon.Points[i].Y;
             }
 
-            v2d bounds = new v2d();
+            v2d originXY = new v2d();
 
-            bounds.x = origin.X;
-            bounds.y = origin.Y;
+            originXY.x = origin.X;
+            originXY.y = origin.Y;
 
-			int rc = boundary_save(vertices, numVertices, bounds, system.m_id, fileName);
+			int rc = boundary_save(vertices, numVertices, originXY, system.m_id, fileName);
 
 			if ( rc != 0 ) {
 				throw new System.Exception("Failed to save file");
